@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+
+namespace mibelia.ViewModels
+{
+    public class AVRViewModel : MIBELIAViewModelBase
+    {
+        private List<string> _PortList;
+
+        public AVRViewModel()
+        {
+            logger.Info("belteTro VR-Wall management utility\n\n");
+            logger.Info("Welcome.\n\n");
+        }
+
+        public List<string> PortList
+        {
+            get { return _PortList; }
+            set
+            {
+                lock (_locker)
+                {
+                    _PortList = value;
+                }
+                // An empty property name tells WPF that every property changed, so all bindings on
+                // this view model refresh.
+                OnPropertyChanged(new PropertyChangedEventArgs(""));
+            }
+        }
+    }
+}
