@@ -5,7 +5,6 @@
 // ============================================================================
 using System;
 using System.IO.Ports;
-using MIBELIA;
 using System.Management;
 using System.Net.Sockets;
 

@@ -11,7 +11,6 @@ using System.IO.Ports;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using MIBELIA;
 using System.Management;
 
 namespace mibelia

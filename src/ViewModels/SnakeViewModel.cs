@@ -1,4 +1,3 @@
-using General.Controls.Dialogs;
 using Snakes.ImageHandling;
 using System;
 using System.ComponentModel;
