@@ -34,6 +34,26 @@ namespace mibelia
                                                      //1: Socket, no encription, list of commands in from config file, used for BenQ and defaults to viewsonic
                                                      //2: Socket, AES encyrption with local IP. Stateless.
 
+        /// <summary>
+        /// Values of CommunicationMethod, usable as case labels.
+        /// </summary>
+        public static class CommunicationMethode
+        {
+            // Sanyo
+            public const int CommunicationMethode_Serial = 0;
+            public const int CommunicationMethode_Serial_ON_FF = 1;
+            public const int CommunicationMethode_2Serials = 2;
+            // Seemile
+            public const int CommunicationMethode_TCP = 3;
+            public const int CommunicationMethode_TCPLite = 4;
+            public const int CommunicationMethode_TCPLite_POWER = 5;
+            // ViewSonic
+            public const int CommunicationMethode_Viewsonic_Serial = 6;
+            public const int CommunicationMethode_Viewsonic_2Serials = 7;
+            // BenQ
+            public const int CommunicationMethode_Serial_BENQ_V01 = 9;
+        }
+
         public int NewSeemileCommandSet { get; set; } //What command do we need to switch on the projector? currently used only by C# version (May-2020)
                                                       //0: pow off (Seiko version)
                                                       //1: 0B 09 01 (Seemile version)
@@ -285,7 +305,7 @@ namespace mibelia
         public List<String> CmdsUMBCGET { get; set; } // Viewsonic UM Get Balck color Value
 
         /// <summary>
-        /// Read-only. The backing field is not assigned anywhere in this class.
+        /// Read-only. Created once in setDefaults; no file key changes it.
         /// </summary>
         public MIBELIAViewsonicCMDs ViewsonicCMDs { get => _viewsonicCMDs; }
         private MIBELIAViewsonicCMDs _viewsonicCMDs;
@@ -503,6 +523,8 @@ namespace mibelia
 
             // step in 5%
             LampValues = new List<string> { "lnor", "eco", "dimming", "custom" };
+
+            _viewsonicCMDs = new MIBELIAViewsonicCMDs();
         }
 
         // Split a command buffer into its componets (keyword, params)

@@ -471,12 +471,12 @@ namespace mibelia
                     {
                         case (byte)0:   // BTN_POWERON (0)
                         {
-                            command = _mibeliaConfig.CmdsPOWERON.ToString();
+                            command = string.Join(" ", _mibeliaConfig.CmdsPOWERON);
                             break;
                         }
                         case (byte)1:   //(1)
                         {
-                            command = _mibeliaConfig.CmdsPOWEROFF.ToString();
+                            command = string.Join(" ", _mibeliaConfig.CmdsPOWEROFF);
                             break;
                         }
                         case (byte)2:
@@ -485,75 +485,75 @@ namespace mibelia
                             }
                         case (byte)4:
                             {
-                                command = _mibeliaConfig.CmdsHDMI.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsHDMI);
                                 break;
                             }
                         case (byte)12:
                             {
-                                command = _mibeliaConfig.CmdsBLANK.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsBLANK);
                                 break;
                             }
                         case (byte)13:
                             {
-                                command = _mibeliaConfig.CmdsUNBLANK.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsUNBLANK);
                                 break;
                             }
                         case (byte)14:
                             {
-                                command = _mibeliaConfig.CmdsPOWEROFF.ToString(); ;
+                                command = string.Join(" ", _mibeliaConfig.CmdsPOWEROFF);
                                 break;
                             }
                         case (byte)18:
                             {
-                                command = _mibeliaConfig.CmdsIMAGEREAL.ToString(); ;
+                                command = string.Join(" ", _mibeliaConfig.CmdsIMAGEREAL);
                                 break;
                             }
                         case (byte)60:
                             {
-                                command = _mibeliaConfig.CmdsSTATUSREAD.ToString();
+                                command = string.Join(" ", _mibeliaConfig.CmdsSTATUSREAD);
                                 break;
                             }
                         // BTN_SWITCHLAMPMODE
                         case (byte)160:
                             {
-                                command = _mibeliaConfig.CmdsLAMPMODENORMAL.ToString(); ;
+                                command = string.Join(" ", _mibeliaConfig.CmdsLAMPMODENORMAL);
                                 break;
                             }
                         // BTN_SETREALTIME
                         case (byte)170:
                             {
-                                command = _mibeliaConfig.Cmds3DON.ToString(); ;
+                                command = string.Join(" ", _mibeliaConfig.Cmds3DON);
                                 break;
                             }
                         case (byte)171:
                             {
-                                command = _mibeliaConfig.Cmds3DNVIDIA.ToString(); ;
+                                command = string.Join(" ", _mibeliaConfig.Cmds3DNVIDIA);
                                 break;
                             }
                         case (byte)172:
                             {
-                                command = _mibeliaConfig.Cmds3DOFF.ToString(); ;
+                                command = string.Join(" ", _mibeliaConfig.Cmds3DOFF);
                                 break;
                             }
                         // BTN_TOMONODYNAMIC
                         case (byte)200:
                             {
-                                command = _mibeliaConfig.CmdsMONODYNAMIC.ToString(); ;
+                                command = string.Join(" ", _mibeliaConfig.CmdsMONODYNAMIC);
                                 break;
                             }
                         case (byte)201:
                             {
-                                command = _mibeliaConfig.CmdsSTEREOREAL.ToString(); ;
+                                command = string.Join(" ", _mibeliaConfig.CmdsSTEREOREAL);
                                 break;
                             }
                         case (byte)202:
                             {
-                                command = _mibeliaConfig.CmdsSTEREODYNAMIC.ToString(); ;
+                                command = string.Join(" ", _mibeliaConfig.CmdsSTEREODYNAMIC);
                                 break;
                             }
                         case (byte)203:
                             {
-                                command = _mibeliaConfig.CmdsMONOREAL.ToString(); ;
+                                command = string.Join(" ", _mibeliaConfig.CmdsMONOREAL);
                                 break;
                             }
                         case (byte)204:

@@ -280,6 +280,7 @@ namespace mibelia
 					// own method test.
 					mainLogger.Info("Starting the AVR commumication manager using the configured port(s): ", mibeliaConfig.AVRPorts);
 					mibeliaToAVR = new MIBELIAToAVR(mibeliaConfig, avrViewModel.logger);
+					mibeliaToAVR.Connect();
 					if (mibeliaConfig != null) mainLogger.Info("AVR commumication manager is running.\n\n");
 					else mainLogger.Error("AVR commumication manager startup FAILED!\n\n");
 				}
@@ -587,11 +588,13 @@ namespace mibelia
 				}
 
 				mainLogger.Info($"Starting the TCP proxy server ...");
-				if (mibeliaToBenq.StartTCPServer()) mainLogger.Info($" OK \n");
+				// Only the manager of the configured method exists, so this starts its server, as
+				// initTimerTick does.
+				if (mibeliaToSanyo?.StartTCPServer() ?? mibeliaToSeemile?.StartTCPServer() ?? mibeliaToViewsonic?.StartTCPServer() ?? mibeliaToBenq.StartTCPServer()) mainLogger.Info($" OK \n");
 				else
 				{
 					mainLogger.Info("FAIL :-( \n");
-					mibeliaToBenq.Stop();
+					mibeliaToSanyo?.Stop(); mibeliaToSeemile?.Stop(); mibeliaToViewsonic?.Stop(); mibeliaToBenq?.Stop();
 				}
 				mainLogger.Info(" \n");
 
@@ -637,7 +640,7 @@ namespace mibelia
 				{
 					mainLogger.Info("Starting the AVR commumication manager using the autodetected port(s): ", mibeliaConfig.DynamicAVRPorts);
 					mibeliaToAVR = new MIBELIAToAVR(mibeliaConfig, avrViewModel.logger);
-					// A manager created by a change event needs an explicit Connect, unlike the
+					// A manager created by a change event needs an explicit Connect, like the
 					// one created at startup.
 					mibeliaToAVR.Connect();
 					if (mibeliaConfig != null) mainLogger.Info("AVR commumication manager is running.\n\n");
