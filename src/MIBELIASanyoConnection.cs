@@ -106,7 +106,7 @@ namespace mibelia
 
 
                 _communicationMethod = 1;
-                _timeout = 3000; // the serial constructor's default read timeout; unset (0) a LAN read never timed out
+                _timeout = 3000; // the serial constructor's default read timeout; left at 0, a LAN read would not wait for the answer
                 _netConnection = new MIBELIANetworkConnection(_ip, _tcpPort, _timeout);
 
                 _isConnected = false;

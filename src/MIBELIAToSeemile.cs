@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
-using System.Text;
 using System.Threading;
 
 namespace mibelia
@@ -51,7 +50,7 @@ namespace mibelia
             }
 
             _tcpServer = new TcpServer(
-                new TCPHandler(),
+                new ProxyTCPHandler(),
                 _mibeliaConfig.LocalIP,
                 _mibeliaConfig.LocalPort,
                 100,
@@ -122,30 +121,14 @@ namespace mibelia
         }
 
         /// <summary>
-        /// One-byte codes of the proxy clients and the configured command lists they stand for.
-        /// </summary>
-        private Dictionary<char, List<string>> oneByteCommands()
-        {
-            MIBELIAConfiguration c = _mibeliaConfig;
-            return new Dictionary<char, List<string>>
-            {
-                { (char)0, c.CmdsPOWERON }, { (char)1, c.CmdsPOWEROFF }, { (char)4, c.CmdsHDMI },
-                { (char)12, c.CmdsBLANK }, { (char)13, c.CmdsUNBLANK }, { (char)14, c.CmdsPOWEROFF },
-                { (char)18, c.CmdsIMAGEREAL }, { (char)60, c.CmdsSTATUSREAD }, { (char)160, c.CmdsLAMPMODENORMAL },
-                { (char)170, c.Cmds3DON }, { (char)171, c.Cmds3DNVIDIA }, { (char)172, c.Cmds3DOFF },
-                { (char)200, c.CmdsMONODYNAMIC }, { (char)201, c.CmdsSTEREOREAL },
-                { (char)202, c.CmdsSTEREODYNAMIC }, { (char)203, c.CmdsMONOREAL },
-            };
-        }
-
-        /// <summary>
         /// Framed as the serial probe frames the power query: "cmd!" for the first command set,
-        /// "\r*cmd#\r" otherwise.
+        /// "\r*cmd#\r" otherwise. The "!" that ends a proxy client's text is dropped first.
         /// </summary>
         private string frame(string command)
         {
+            command = command.TrimEnd('!');
             if (_mibeliaConfig.NewSeemileCommandSet == 0)
-                return command.EndsWith("!") ? command : command + "!";
+                return command + "!";
             return "\r*" + command + "#\r";
         }
 
@@ -190,10 +173,7 @@ namespace mibelia
             {
                 _answers.Clear();
 
-                List<string> commandList;
-                if (command.Length == 1 && oneByteCommands().TryGetValue(command[0], out commandList))
-                    command = string.Join(" ", commandList);
-                command = command.Trim('\r', '\n');
+                command = ProxyTCPHandler.OneByteCommand(_mibeliaConfig, command).Trim('\r', '\n');
                 if (command.Length == 0)
                     return;
 
@@ -212,61 +192,6 @@ namespace mibelia
         public List<Tuple<string, string>> getAnswers()
         {
             return _answers;
-        }
-
-        private class TCPHandler : TcpConnectionHandler
-        {
-            public override object Clone()
-            {
-                return new TCPHandler();
-            }
-
-            public override void OnAcceptConnection(TCPConnectionState conn)
-            {
-            }
-
-            /// <summary>
-            /// A one-byte code, or text containing "!", is processed; the client gets the number
-            /// of answers, "port:answer " per answer, then LF CR.
-            /// </summary>
-            public override void OnReceiveData(TCPConnectionState conn, processCommandDelegate processFunc, getAnswersDelegate getAnswersFunc, Logger logger)
-            {
-                byte[] buffer = new byte[1024];
-                while (conn.AvailableData > 0)
-                {
-                    int nbytes = conn.Read(buffer, 0, buffer.Length);
-                    if (nbytes > 0)
-                    {
-                        // Latin-1 keeps every one-byte code 0..255 as the same char
-                        string received = Encoding.GetEncoding("ISO-8859-1").GetString(buffer, 0, nbytes);
-                        if (received.Length != 1 && received.IndexOf("!") < 0)
-                            continue;
-
-                        processFunc(received);
-                        List<Tuple<string, string>> answers = getAnswersFunc();
-                        if (answers.Count == 0)
-                            continue;
-
-                        string items = string.Concat(answers.Select(a => $"{a.Item1}:{a.Item2} "));
-                        logger.Info($"sending {answers.Count} answers: {items}\n");
-                        try
-                        {
-                            byte[] bytes = Encoding.UTF8.GetBytes(answers.Count + items + "\n\r");
-                            conn.Write(bytes, 0, bytes.Length);
-                        }
-                        catch (Exception e)
-                        {
-                            logger.Error($"TCP server is unable to write to stream {conn._server.LocalIPAddress}:{conn._server.LocalPort} --> {e.Message}\n");
-                        }
-                    }
-                    else
-                        conn.EndConnection();
-                }
-            }
-
-            public override void OnDropConnection(TCPConnectionState conn)
-            {
-            }
         }
     }
 }
