@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.Text;
+using mibelia;
+using Xunit;
+
+namespace Mibelia.Tests
+{
+    /// <summary>
+    /// The AVR link and serial discovery over stand-ins bridged to serial ports.
+    /// </summary>
+    public class SerialDeviceTests
+    {
+        [Fact]
+        public void AvrOneByteCodeSwitchesTheLampOn()
+        {
+            using (SerialBridge avr = new SerialBridge("avr", "/dev/ttyUSB91"))
+            {
+                int proxyPort = TestFiles.FreePort();
+                string file = TestFiles.WriteConfig(
+                    $"AVRCommunicationMethod 1\nAVRPorts {avr.Port}\nLocalIP 127.0.0.1\nLocalAVRPort {proxyPort}\nAVRTimeOut 1000\n");
+                MIBELIAConfiguration config = new MIBELIAConfiguration(file, TestFiles.Log);
+
+                // as MainWindow.initTimerTick creates and connects the fixed-port AVR manager
+                MIBELIAToAVR avrManager = new MIBELIAToAVR(config, TestFiles.Log);
+                avrManager.Connect();
+                string reply = TestFiles.SendToProxy(proxyPort, new byte[] { 9 });
+
+                Assert.Equal("LAMP on\n\r", reply);
+                Assert.True(avr.Device.PowerOn);
+                avrManager.Stop();
+            }
+        }
+
+        [Fact]
+        public void DiscoveryFindsAvrAndSeemileAndFollowsUnplugging()
+        {
+            using (SerialBridge avr = new SerialBridge("avr", "/dev/ttyUSB92"))
+            using (SerialBridge seemile = new SerialBridge("seemile", "/dev/ttyUSB93"))
+            {
+                string file = TestFiles.WriteConfig("CommunicationMethod 5\nAVRTimeOut 1000\nSerialTimeout 1000\n");
+                MIBELIAConfiguration config = new MIBELIAConfiguration(file, TestFiles.Log);
+                MIBELIASerialPortManager manager = new MIBELIASerialPortManager(config, TestFiles.Log);
+                List<List<string>> seemileLists = new List<List<string>>();
+                int avrChanges = 0;
+                manager.SeemileChanged += (s, e) => seemileLists.Add(manager.activeSeemilePorts);
+                manager.AVRChanged += (s, e) => avrChanges++;
+
+                manager.DiscoverSerialDevices();
+
+                Assert.Contains(avr.Port, manager.activeAVRPorts);
+                Assert.Equal(new List<string> { seemile.Port }, manager.activeSeemilePorts);
+                Assert.Equal(1, avrChanges);
+                Assert.Single(seemileLists);
+
+                // as MainWindow.SeemileListChanged starts the projector manager on the found port
+                config.DynamicBeamerSerialPorts.AddRange(manager.activeSeemilePorts);
+                MIBELIAToSeemile seemileManager = new MIBELIAToSeemile(config, TestFiles.Log);
+                seemileManager.Connect();
+                seemileManager.processCommand("pow=on");
+                Assert.True(seemile.Device.PowerOn);
+                seemileManager.Stop();
+
+                seemile.Dispose();
+                Assert.True(TestFiles.Until(() => seemileLists.Count == 2));
+                Assert.Empty(seemileLists[1]);
+            }
+        }
+    }
+}
