@@ -87,18 +87,7 @@ namespace StandIns
         public bool Verbose { get; set; }
 
         /// <summary>Kept state: benq/seemile keys as sent ("pow", "3d", ...), sanyo "pow", viewsonic
-        /// the function bytes in hex ("1100" -> "01"), avr "id", "lamp", "led", "red", ...</summary>
-        public Dictionary<string, string> State
-        {
-            get
-            {
-                lock (_lock)
-                {
-                    return new Dictionary<string, string>(_state);
-                }
-            }
-        }
-
+        /// the function bytes in hex ("1100" -> "01"), avr "id", "lamp", "led".</summary>
         public string Get(string key)
         {
             lock (_lock)
@@ -107,14 +96,6 @@ namespace StandIns
                 bool found = _state.TryGetValue(key.ToLowerInvariant(), out value)
                     || _state.TryGetValue(key.ToUpperInvariant(), out value);
                 return found ? value : null;
-            }
-        }
-
-        public void Set(string key, string value)
-        {
-            lock (_lock)
-            {
-                _state[_family == "viewsonic" ? key.ToUpperInvariant() : key.ToLowerInvariant()] = value;
             }
         }
 
