@@ -85,6 +85,33 @@ namespace mibelia
             _serialPort.WriteLine(text);
         }
 
+        public bool DataAvailable()
+        {
+            lock (_locker)
+            {
+                return _serialPort.IsOpen && _serialPort.BytesToRead > 0;
+            }
+        }
+
+        /// <summary>
+        /// Returns the bytes that have arrived, without waiting (empty when none)
+        /// </summary>
+        public byte[] ReadBytes()
+        {
+            lock (_locker)
+            {
+                List<byte> data = new List<byte>();
+                while (_serialPort.IsOpen && _serialPort.BytesToRead > 0)
+                {
+                    byte[] buffer = new byte[_serialPort.BytesToRead];
+                    int count = _serialPort.Read(buffer, 0, buffer.Length);
+                    for (int i = 0; i < count; i++)
+                        data.Add(buffer[i]);
+                }
+                return data.ToArray();
+            }
+        }
+
         /// <summary>
         /// Reads up to "\n"; throws a TimeoutException when no line arrives in time
         /// </summary>
@@ -207,14 +234,9 @@ namespace mibelia
             Stopwatch watch = Stopwatch.StartNew();
             while (true)
             {
-                int count = _serialPort.BytesToRead;
-                if (count > 0)
+                if (DataAvailable())
                 {
-                    byte[] buffer = new byte[count];
-                    count = _serialPort.Read(buffer, 0, count);
-                    for (int i = 0; i < count; i++)
-                        answer.Add(buffer[i]);
-
+                    answer.AddRange(ReadBytes());
                     if (fits(answer.ToArray()))
                         return true;
                 }

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Timers;
 using System.Windows;
+using System.Windows.Media;
 using mibelia.LogBase;
 using mibelia.ViewModels;
 using Timer = System.Timers.Timer;
@@ -110,9 +111,12 @@ namespace mibelia
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     snakeViewModel.SnakeImagePath = imagePath;
-                    // Handing the list back makes the view read SnakePoints again, where the view
-                    // model seeds the corners of a new image
-                    snakeViewModel.SnakePoints = snakeViewModel.SnakePoints;
+                    // A path that keeps its points ("VRWall") can confirm them at once; for a new
+                    // image an empty list makes the view model seed its corners and enable OK
+                    if (imagePath.Contains("VRWall"))
+                        snakeViewModel.ButtonEnabled = true;
+                    else
+                        snakeViewModel.SnakePoints = new PointCollection();
                 });
                 snakeViewModel.SnakeBarrier.SignalAndWait();
             }

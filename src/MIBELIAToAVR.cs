@@ -425,10 +425,6 @@ namespace mibelia
             {
                 _answers.Clear();
 
-                command = TrimString(command);
-                if (string.IsNullOrEmpty(command))
-                    return;
-
                 // many commands are one-character only
                 // the original ones are targeted for Cyrotix BEAMER
                 if( command.Length == 1)
@@ -515,6 +511,9 @@ namespace mibelia
                     }
                 }
 
+                command = TrimString(command);
+                if (string.IsNullOrEmpty(command))
+                    return;
 
                 logger.Info($"Received command: {command}\n");
                     //--------

@@ -94,6 +94,7 @@ namespace mibelia
                 switch (_communicationMethod)
                 {
                     case CommunicationPort:
+                        dataAvailable = _comConnection.DataAvailable();
                         break;
                     case CommunicationNetwork:
                         dataAvailable = _netConnection.DataAvailable();
@@ -372,6 +373,12 @@ namespace mibelia
                     switch (_communicationMethod)
                     {
                         case CommunicationPort:
+                            DateTime endTimeForSerialRead = DateTime.Now.AddSeconds(_readTimeout / 1000);
+                            while (DateTime.Now < endTimeForSerialRead && !_comConnection.DataAvailable())
+                            {
+                            }
+                            if (_comConnection.DataAvailable())
+                                ret = this._comConnection.ReadBytes();
                             break;
                         case CommunicationNetwork:
                             // Integer division drops the remainder: 3000 ms gives 3 s, 2500 ms

@@ -280,7 +280,15 @@ namespace mibelia
 					// own method test.
 					mainLogger.Info("Starting the AVR commumication manager using the configured port(s): ", mibeliaConfig.AVRPorts);
 					mibeliaToAVR = new MIBELIAToAVR(mibeliaConfig, avrViewModel.logger);
-					mibeliaToAVR.Connect();
+					try
+					{
+						mibeliaToAVR.Connect();
+					}
+					catch (Exception ex)
+					{
+						// a configured port that cannot be opened must not stop the rest of the start
+						mainLogger.Error($"AVR port startup FAILED! {ex.Message}\n\n");
+					}
 					if (mibeliaConfig != null) mainLogger.Info("AVR commumication manager is running.\n\n");
 					else mainLogger.Error("AVR commumication manager startup FAILED!\n\n");
 				}

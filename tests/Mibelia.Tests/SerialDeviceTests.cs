@@ -6,7 +6,7 @@ using Xunit;
 namespace Mibelia.Tests
 {
     /// <summary>
-    /// The AVR link and serial discovery over stand-ins bridged to serial ports.
+    /// The AVR link, the ViewSonic serial link and serial discovery over stand-ins bridged to serial ports.
     /// </summary>
     public class SerialDeviceTests
     {
@@ -27,7 +27,33 @@ namespace Mibelia.Tests
 
                 Assert.Equal("LAMP on\n\r", reply);
                 Assert.True(avr.Device.PowerOn);
+
+                // code 10 is the byte LF
+                reply = TestFiles.SendToProxy(proxyPort, new byte[] { 10 });
+
+                Assert.Equal("LAMP off\n\r", reply);
+                Assert.False(avr.Device.PowerOn);
                 avrManager.Stop();
+            }
+        }
+
+        [Fact]
+        public void ViewsonicSerialLinkReadsThePowerState()
+        {
+            using (SerialBridge viewsonic = new SerialBridge("viewsonic", "/dev/ttyUSB91"))
+            {
+                string file = TestFiles.WriteConfig("CommunicationMethod 6\nSerialTimeout 1000\n");
+                MIBELIAConfiguration config = new MIBELIAConfiguration(file, TestFiles.Log);
+
+                // as MainWindow.ViewsonicListChanged starts the projector manager on the found port
+                config.DynamicBeamerSerialPorts.Add(viewsonic.Port);
+                MIBELIAToViewsonic viewsonicManager = new MIBELIAToViewsonic(config, TestFiles.Log);
+                viewsonicManager.Connect();
+                viewsonicManager.processCommand("pow=on");
+                viewsonicManager.processCommand("pow=?");
+
+                Assert.Equal("05 14 00 03 00 00 00 01 18", Assert.Single(viewsonicManager.getAnswers()).Item2);
+                viewsonicManager.Stop();
             }
         }
 
