@@ -425,6 +425,11 @@ namespace mibelia
             {
                 _answers.Clear();
 
+                if (command.Length > 1)
+                    command = TrimString(command);
+                if (string.IsNullOrEmpty(command))
+                    return;
+
                 // many commands are one-character only
                 // the original ones are targeted for Cyrotix BEAMER
                 if( command.Length == 1)
@@ -510,10 +515,6 @@ namespace mibelia
                             }
                     }
                 }
-
-                command = TrimString(command);
-                if (string.IsNullOrEmpty(command))
-                    return;
 
                 logger.Info($"Received command: {command}\n");
                     //--------

@@ -458,7 +458,8 @@ namespace mibelia
             {
                 _answers.Clear();
 
-                command = TrimNewLine(command);
+                if (command.Length > 1)
+                    command = TrimNewLine(command);
                 if (string.IsNullOrEmpty(command))
                     return;
 

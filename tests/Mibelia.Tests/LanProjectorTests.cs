@@ -95,10 +95,11 @@ namespace Mibelia.Tests
         [Fact]
         public void SanyoOneByteCodeSendsEachCommandOfItsList()
         {
-            MIBELIAToSanyo sanyo = new MIBELIAToSanyo(Config(2, "sanyo", "CMDsPowerON C00, CR0\n"), TestFiles.Log);
+            MIBELIAToSanyo sanyo = new MIBELIAToSanyo(Config(2, "sanyo", "CMDsUnBlank C00, CR0\n"), TestFiles.Log);
             Assert.True(sanyo.StartTCPServer());
 
-            string reply = TestFiles.SendToProxy(_proxyPort, new byte[] { 0 });
+            // code 13 is the byte CR
+            string reply = TestFiles.SendToProxy(_proxyPort, new byte[] { 13 });
 
             Assert.Equal("2127.0.0.1:000 127.0.0.1:00 \n\r", reply);
         }

@@ -23,7 +23,8 @@ namespace Mibelia.Tests
                 // as MainWindow.initTimerTick creates and connects the fixed-port AVR manager
                 MIBELIAToAVR avrManager = new MIBELIAToAVR(config, TestFiles.Log);
                 avrManager.Connect();
-                string reply = TestFiles.SendToProxy(proxyPort, new byte[] { 9 });
+                // a code followed by its CR in one write
+                string reply = TestFiles.SendToProxy(proxyPort, new byte[] { 9, 13 });
 
                 Assert.Equal("LAMP on\n\r", reply);
                 Assert.True(avr.Device.PowerOn);
