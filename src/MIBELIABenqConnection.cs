@@ -57,9 +57,9 @@ namespace mibelia
                         break;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                logger.Error($"Error checking for data from {Peer}: {e.Message}\n");
             }
             finally
             {

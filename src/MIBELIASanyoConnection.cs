@@ -150,6 +150,8 @@ namespace mibelia
                         response = _netConnection.Read();
                         if (response.Contains("Hello"))
                             _isConnected = true;
+                        else
+                            _netConnection.Disconnect();
                         break;
                     }
                     default:

@@ -513,8 +513,8 @@ namespace mibelia
         }
 
         /// <summary>
-        /// Inspects a newly detected port list looking for Seemile, Viewsonic and AVR devices
-        /// and announces every device list that has changed
+        /// Inspects a newly detected port list looking for Seemile, Viewsonic, AVR, Sanyo and
+        /// Vivitek devices and announces every device list that has changed
         /// </summary>
         /// <param name="newOSPortList">1st parameter by reference</param>
         /// <param name="newAVRPortList">2nd parameter by reference</param>
@@ -557,6 +557,26 @@ namespace mibelia
                 activeAVRPorts = newAVRPortList;
                 FireAVRChange(EventArgs.Empty);
             }
+
+            // now look for ports corresponding to Sanyo
+            labelSanyoPorts(ref newOSPortList, ref newSanyoPortList);
+            // have the Sanyo ports changed ?
+            if (listHasChanged(activeSanyoPorts, newSanyoPortList))
+            {
+                // call everybody to announce the Sanyo list has changed ...
+                activeSanyoPorts = newSanyoPortList;
+                FireSanyoChange(EventArgs.Empty);
+            }
+
+            // now look for ports corresponding to Vivitek
+            labelVivitekPorts(ref newOSPortList, ref newVivitekPortList);
+            // have the Vivitek ports changed ?
+            if (listHasChanged(activeVivitekPorts, newVivitekPortList))
+            {
+                // call everybody to announce the Vivitek list has changed ...
+                activeVivitekPorts = newVivitekPortList;
+                FireVivitekChange(EventArgs.Empty);
+            }
         }
 
         /// <summary>
@@ -580,8 +600,8 @@ namespace mibelia
                     newOSPortList.Add(x);
                 logger.Info("  --> OS COM ports: ", newOSPortList);
 
-                // Now inspect the new serial list looking for specific devices
-                if (newOSPortList.Count > 0)
+                // Now inspect the new serial list looking for specific devices; an empty list too,
+                // so that the devices unplugged last leave their lists
                 {
                     logger.Info("  --> Inspecting the list... \n");
                     // An exception partway through leaves any lists already replaced in this pass

@@ -31,7 +31,7 @@ namespace mibelia
         private List<string> _currentAVRPorts;
         private int      _portSpeed;
         private int      _timeout;
-        private List<MIBELIAComConnection> _connections = null;
+        private List<MIBELIAComConnection> _connections = new List<MIBELIAComConnection>();
         private static  List<Thread>       threadList = new List<Thread>();
 
 
@@ -110,9 +110,9 @@ namespace mibelia
                                         string answerToSend = answer.Item2;
 
                                         extlogger.Info(answerToSend);
-                                        char[] answerbytes  = answerToSend.ToCharArray();
+                                        byte[] answerbytes  = Encoding.UTF8.GetBytes(answerToSend);
 
-                                        conn.Write(Encoding.UTF8.GetBytes(answerbytes), 0, answerbytes.Length);
+                                        conn.Write(answerbytes, 0, answerbytes.Length);
                                     }
                                     extlogger.Info("\n");
                                     conn.WriteByte(10);
@@ -123,8 +123,8 @@ namespace mibelia
                                                     $" --> {e.Message}\n");
                                 }
                             }
+                            _receivedStr = "";
                         }
-                        _receivedStr = "";
                     }
                     else
                         conn.EndConnection();

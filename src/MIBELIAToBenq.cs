@@ -11,7 +11,7 @@ namespace mibelia
     public class MIBELIAToBenq
     {
         private List<string> _currentBeamerSerialPorts;
-        private List<MIBELIABenqConnection> _connections;
+        private List<MIBELIABenqConnection> _connections = new List<MIBELIABenqConnection>();
         private bool _syncOnBarriers = false;
         private static Barrier _barrierStart;
         private static Barrier _barrierEnd;
@@ -295,7 +295,7 @@ namespace mibelia
                         Thread.Sleep(_mibeliaConfig.CommandDelay);
                     }                    
                 }
-                while ((failed < _mibeliaConfig.Repeats && s.Contains("timeout")) || s.Contains("unknown"));
+                while (failed < _mibeliaConfig.Repeats && (s.Contains("timeout") || s.Contains("unknown")));
             }
             catch (Exception e)
             {
@@ -365,7 +365,8 @@ namespace mibelia
                             {
                                 if (_mibeliaConfig.Timekeeping > 0)
                                 {
-                                    sw.Restart();
+                                    // once per command: the threads started before measure against it
+                                    if (thrdIdx == 0) sw.Restart();
                                     logger.Error($"Starting stopwatch for " + conn.Peer + "\n");
                                 }
                                 Thread t = new Thread(() => ProcessCommand(conn, commands[cmdIdx]));

@@ -26,7 +26,7 @@ namespace mibelia
 
 
         private List<string> _currentBeamerSerialPorts;
-        private List<MIBELIASanyoConnection> _connections = null;
+        private List<MIBELIASanyoConnection> _connections = new List<MIBELIASanyoConnection>();
         private bool _syncOnBarriers;
 
 
@@ -108,8 +108,8 @@ namespace mibelia
                                         string _answer = $"{answer.Item1}:{answer.Item2} ";
 
                                         logger.Info(_answer);
-                                        char[] _answerbytes  = _answer.ToCharArray();
-                                        conn.Write(Encoding.UTF8.GetBytes(_answerbytes), 0, _answerbytes.Length);
+                                        byte[] _answerbytes  = Encoding.UTF8.GetBytes(_answer);
+                                        conn.Write(_answerbytes, 0, _answerbytes.Length);
                                     }
 
                                     logger.Info("\n");
@@ -121,8 +121,8 @@ namespace mibelia
                                                     $" --> {e.Message}\n");
                                 }
                             }
+                            _receivedStr = "";
                         }
-                        _receivedStr = "";
                     }
                     else
                         conn.EndConnection();
@@ -368,7 +368,13 @@ namespace mibelia
                     }
                 }
             } catch (Exception e) {
-                
+                logger.Error($"\t{conn.port}: Exception: {e.Message}\n");
+                // the other links' threads must not wait at the barriers for this one
+                if (_syncOnBarriers)
+                {
+                    _barrierStart.RemoveParticipant();
+                    _barrierEnd.RemoveParticipant();
+                }
             }
         }
         //

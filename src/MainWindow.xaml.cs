@@ -213,7 +213,7 @@ namespace mibelia
 					// The manager may already exist, so it is only created when null; this keeps a
 					// single port manager shared by every serial event.
 					if (serialPortManager == null) serialPortManager = new MIBELIASerialPortManager(mibeliaConfig, serialManagerViewModel.logger);
-					serialPortManager.SanyoChanged += VivitekListChanged;
+					serialPortManager.VivitekChanged += VivitekListChanged;
 					break;
 
 				case 4: // Seemile LAN communication method
@@ -368,8 +368,9 @@ namespace mibelia
 					directWallControlViewModel_Viewsonic.ReadTimeout = mibeliaConfig.ReadTimeout;
 					directWallControlViewModel_Viewsonic.CommandDelay = mibeliaConfig.CommandDelay;
 					// The Viewsonic manager gets the AVR object, which stays null unless a local
-					// Arduino with hard-wired AVR was set up above.
-					mibeliaToViewsonic.MibeliaToAVR = mibeliaToAVR;
+					// Arduino with hard-wired AVR was set up above; for method 6 the manager
+					// itself is null until a Viewsonic port is detected.
+					if (mibeliaToViewsonic != null) mibeliaToViewsonic.MibeliaToAVR = mibeliaToAVR;
 					break;
 
 				case 9: // Direct control of Benq Beamers
@@ -487,13 +488,12 @@ namespace mibelia
 				}
 
 				// creating a string with ALL ! commands ready to be sent
-				string PowerONCommand = mibeliaConfig.CmdsPOWERON.Aggregate((a, b) => a + " " + b);
+				string PowerONCommand = string.Join(" ", mibeliaConfig.CmdsPOWERON);
 				// sending it only when it has a non null length ...
 				switch (mibeliaConfig.CommunicationMethod)
 				{
-					// The command list is joined with spaces, so {"A","B"} becomes "A B".
-					// Aggregate throws on an empty sequence, so CmdsPOWERON and PowerONCommands
-					// must each hold at least one entry.
+					// The command list is joined with spaces, so {"A","B"} becomes "A B"; an empty
+					// list gives "", which is not sent.
 					case 0:
 					case 1:
 					case 2:
@@ -542,7 +542,7 @@ namespace mibelia
 				}
 
 				// after waiting and powering up the system and if we have any POWERON commands (skip this, if none)
-				PowerONCommand = mibeliaConfig.PowerONCommands.Aggregate((a, b) => a + " " + b);
+				PowerONCommand = string.Join(" ", mibeliaConfig.PowerONCommands);
 				// sending it only when it has a non null length ...
 				if (PowerONCommand.Length > 0)
 				{
@@ -813,8 +813,8 @@ namespace mibelia
 			// Setting Width or Height triggers another size change, so only the changed axis
 			// drives the other. With an aspect of 1.4285, a width of 700 gives a height of 490,
 			// and a height of 490 gives a width of about 700.
-			if (sizeInfo.WidthChanged) Width = sizeInfo.NewSize.Height * aspect;
-			else Height = sizeInfo.NewSize.Width / aspect;
+			if (sizeInfo.WidthChanged) Height = sizeInfo.NewSize.Width / aspect;
+			else Width = sizeInfo.NewSize.Height * aspect;
 		}
 
 		/// <summary>
@@ -925,16 +925,17 @@ namespace mibelia
 						case 3: 
 						case 4:
 						case 5:
-							PowerOFFCommand = mibeliaConfig.CmdsPOWEROFF.Aggregate((a, b) => a + " " + b);
-							mibeliaToSeemile.processCommand(PowerOFFCommand);
+							PowerOFFCommand = string.Join(" ", mibeliaConfig.CmdsPOWEROFF);
+							// null for method 3, and for 5 while no Seemile port is detected
+							mibeliaToSeemile?.processCommand(PowerOFFCommand);
 							break;
 						case 6:
 						case 7:
-							PowerOFFCommand = mibeliaConfig.CmdsPOWEROFF.Aggregate((a, b) => a + " " + b);
-							mibeliaToViewsonic.processCommand(PowerOFFCommand);
+							PowerOFFCommand = string.Join(" ", mibeliaConfig.CmdsPOWEROFF);
+							mibeliaToViewsonic?.processCommand(PowerOFFCommand);
 							break;
 						case 9:
-							PowerOFFCommand = mibeliaConfig.CmdsPOWEROFF.Aggregate((a, b) => a + " " + b);
+							PowerOFFCommand = string.Join(" ", mibeliaConfig.CmdsPOWEROFF);
 							mibeliaToBenq.HandleCommandList(PowerOFFCommand);
 							break;
 					}

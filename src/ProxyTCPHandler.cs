@@ -8,11 +8,15 @@ namespace mibelia
 {
     /// <summary>
     /// Proxy handler of MIBELIAToSeemile and MIBELIAToViewsonic. A one-byte code, or text
-    /// containing "!", is processed; the client gets the number of answers, "port:answer " per
-    /// answer, then LF CR, as MIBELIAToSanyo's handler writes them.
+    /// containing "!", is processed (other text waits for the reads that complete it); the client
+    /// gets the number of answers, "port:answer " per answer, then LF CR, as MIBELIAToSanyo's
+    /// handler writes them.
     /// </summary>
     internal class ProxyTCPHandler : TcpConnectionHandler
     {
+        // Text of this client that is not processed yet
+        private string _receivedStr = string.Empty;
+
         /// <summary>
         /// Replaces a one-byte code of the proxy clients by the configured command list it stands
         /// for, joined by spaces (MIBELIAToSanyo's code table); other text is returned unchanged.
@@ -53,9 +57,11 @@ namespace mibelia
                 if (nbytes > 0)
                 {
                     // Latin-1 keeps every one-byte code 0..255 as the same char
-                    string received = Encoding.GetEncoding("ISO-8859-1").GetString(buffer, 0, nbytes);
-                    if (received.Length != 1 && received.IndexOf("!") < 0)
+                    _receivedStr += Encoding.GetEncoding("ISO-8859-1").GetString(buffer, 0, nbytes);
+                    if (_receivedStr.Length != 1 && _receivedStr.IndexOf("!") < 0)
                         continue;
+                    string received = _receivedStr;
+                    _receivedStr = string.Empty;
 
                     processFunc(received);
                     List<Tuple<string, string>> answers = getAnswersFunc();

@@ -237,13 +237,13 @@ namespace mibelia.LogBase
         }
         public void Error(string Message, string ExceptionText)
         {
-            LogJob job = new LogJob(TLogLevel.Info, Message, ExceptionText);
+            LogJob job = new LogJob(TLogLevel.Error, Message, ExceptionText);
             bc.Add(job);
         }
 
         public void Debug(string Message)
         {
-            LogJob job = new LogJob(TLogLevel.Info, Message);
+            LogJob job = new LogJob(TLogLevel.Debug, Message);
             bc.Add(job);
         }
 

@@ -730,14 +730,15 @@ namespace mibelia.ViewModels
                 lock (_locker)
                 {
                     _ctValues = value;
-                    OnPropertyChanged(new PropertyChangedEventArgs("CT"));
+                    OnPropertyChanged(new PropertyChangedEventArgs(nameof(CTValues)));
                 }
             }
         }
         /// <summary>
-        /// A null or empty selection sends nothing. Otherwise the command goes to a thread-pool
-        /// task and the setter returns before the device answers. Exceptions on that task are not
-        /// seen here.
+        /// A null or empty selection sends nothing, nor does one made while the buttons are
+        /// disabled (a send is running). Otherwise the buttons are disabled, the command goes to a
+        /// thread-pool task and the setter returns before the device answers. Exceptions on that
+        /// task are not seen here.
         /// </summary>
         public string SelectedGammaValue
         {
@@ -748,8 +749,9 @@ namespace mibelia.ViewModels
                 {
                     _selectedGammaValue = value;
 
-                    if (!string.IsNullOrEmpty(value))
+                    if (!string.IsNullOrEmpty(value) && ButtonEnabled)
                     {
+                        ButtonEnabled = false;
                         string _commands = "gamma=" + value;
                         logger.Info(string.Format("Processing command(s): {0}\n", _commands));
 
@@ -762,8 +764,8 @@ namespace mibelia.ViewModels
         }
 
         /// <summary>
-        /// Unlike gamma, this sends on every assignment. A null or empty value produces the bare
-        /// command "ct=".
+        /// Unlike gamma, this sends on every assignment made while the buttons are enabled. A null
+        /// or empty value produces the bare command "ct=".
         /// </summary>
         public string SelectedCTValue
         {
@@ -774,11 +776,15 @@ namespace mibelia.ViewModels
                 {
                     _selectedCTValue = value;
 
-                    string _commands = "ct=" + value;
-                    logger.Info(string.Format("Processing command(s): {0}\n", _commands));
+                    if (ButtonEnabled)
+                    {
+                        ButtonEnabled = false;
+                        string _commands = "ct=" + value;
+                        logger.Info(string.Format("Processing command(s): {0}\n", _commands));
 
-                    var fTask = new Task(() => processCommandsThread(_commands));
-                    fTask.Start();
+                        var fTask = new Task(() => processCommandsThread(_commands));
+                        fTask.Start();
+                    }
 
                     OnPropertyChanged(new PropertyChangedEventArgs(nameof(SelectedCTValue)));
                 }
@@ -811,7 +817,7 @@ namespace mibelia.ViewModels
                 {
                     _selectedCommandDelay = value;
                     CommandDelay = int.Parse(_selectedCommandDelay);
-                    OnPropertyChanged(new PropertyChangedEventArgs("SelectedCommandDelayValue"));
+                    OnPropertyChanged(new PropertyChangedEventArgs(nameof(SelectedCommandDelay)));
                 }
             }
         }
@@ -890,6 +896,7 @@ namespace mibelia.ViewModels
             if (fT == null)
             {
                 logger.Error(string.Format("Error when creating the communication threads.\n\n"));
+                ButtonEnabled = true;
                 return;
             }
             fT.Start();
@@ -934,6 +941,7 @@ namespace mibelia.ViewModels
             if (fR == null)
             {
                 logger.Error("Error in reading the answers");
+                ButtonEnabled = true;
                 return;
             }
 
@@ -942,8 +950,7 @@ namespace mibelia.ViewModels
                 logger.Info(string.Format("\t --> {0}: {1} \n", t.Item1, t.Item2));
             }
             logger.Info($"Finished.\n\n");
-            // This is the only place buttons are re-enabled. Every early return above leaves them
-            // disabled.
+            // The buttons are re-enabled here and where the send fails above.
             ButtonEnabled = true;
         }
 
@@ -969,8 +976,8 @@ namespace mibelia.ViewModels
         /// <summary>
         /// Maps a pressed button's caption to its configured command list and sends it in the
         /// background. The ifs have no else, so every comparison runs and the last match wins. An
-        /// unknown caption, or a list that is empty or null, sends nothing and leaves buttons
-        /// disabled.
+        /// unknown caption, or a list that is empty or null, sends nothing and enables the buttons
+        /// again.
         /// </summary>
         private void ProcessCommandSequence(string buttonContent)
         {
@@ -1072,6 +1079,8 @@ namespace mibelia.ViewModels
                     var fTask = new Task(() => processCommandsThread(_commands));
                     fTask.Start();
                 }
+                else
+                    ButtonEnabled = true;
 
             }
         }

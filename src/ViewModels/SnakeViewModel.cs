@@ -56,6 +56,9 @@ namespace mibelia.ViewModels
                         else _snakePoints.Clear();
 
                         BitmapImage _bitmap = SnakeImageSource as BitmapImage;
+                        // no corners while the image could not be loaded
+                        if (_bitmap == null)
+                            return _snakePoints;
                         int x = _bitmap.PixelWidth-1;
                         int y = _bitmap.PixelHeight-1;
                         _snakePoints.Add(new Point(0, 0));
@@ -158,7 +161,7 @@ namespace mibelia.ViewModels
                             // again.
                             _bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
                             _bitmapImage.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                            _bitmapImage.UriSource = new Uri(_snakeImagePath, UriKind.Relative);
+                            _bitmapImage.UriSource = new Uri(_snakeImagePath, UriKind.RelativeOrAbsolute);
                             _bitmapImage.EndInit();
                         }
                         catch

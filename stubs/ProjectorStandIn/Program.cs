@@ -11,7 +11,7 @@
 //             outside "*...#" (CR/LF, garbage) is dropped without an answer.
 //   seemile   as benq, and also "key=?!" / "key=value!", answered "key=value!\r\n" (lower case).
 //   sanyo     on connect "PASSWORD:\r"; the PIN line "0000" answers "Hello\r" (another line: the
-//             prompt again); then commands end at CR, LF or "!", empty ones are ignored: C00 (on)
+//             prompt again); with Serial set, no PIN is asked (RS-232); then commands end at CR, LF or "!", empty ones are ignored: C00 (on)
 //             and C01 (off) answer "000\r", CR0 answers "00\r" (on) or "80\r" (standby), others "?\r".
 //   viewsonic binary frames: write 06 14 00 04 00 34 C2 C3 DD CK answers 03 14 00 00 00 14; read
 //             07 14 00 05 00 34 00 00 C2 C3 CK answers 05 14 00 03 00 00 00 VV CK (VV = 0 when never
@@ -85,6 +85,9 @@ namespace StandIns
 
         /// <summary>Print each command and answer to the console.</summary>
         public bool Verbose { get; set; }
+
+        /// <summary>Played over a serial line: a Sanyo then asks for no PIN.</summary>
+        public bool Serial { get; set; }
 
         /// <summary>Kept state: benq/seemile keys as sent ("pow", "3d", ...), sanyo "pow", viewsonic
         /// the function bytes in hex ("1100" -> "01"), avr "id", "lamp", "led".</summary>
@@ -191,7 +194,7 @@ namespace StandIns
 
         private void Serve(TcpClient client)
         {
-            var session = new Session { PinAccepted = _family != "sanyo" };
+            var session = new Session { PinAccepted = _family != "sanyo" || Serial };
             var buffer = new byte[1024];
             try
             {

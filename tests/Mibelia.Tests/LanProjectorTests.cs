@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using mibelia;
 using StandIns;
 using Xunit;
@@ -64,7 +65,7 @@ namespace Mibelia.Tests
         }
 
         [Fact]
-        public void BenqSilentProjectorEndsWithTimeoutAnswer()
+        public void BenqSilentOrRefusingProjectorEndsAfterTheRepeats()
         {
             // Accepts connections but never answers
             TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
@@ -78,6 +79,37 @@ namespace Mibelia.Tests
             Assert.Equal("timeout", Assert.Single(benq.getAnswers()).Item2);
             Assert.True(watch.ElapsedMilliseconds < 5000);
             silent.Stop();
+
+            // Answers every command, on each new connection, as unknown
+            TcpListener refusing = new TcpListener(IPAddress.Loopback, 0);
+            refusing.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (TcpClient client = refusing.AcceptTcpClient())
+                        {
+                            NetworkStream stream = client.GetStream();
+                            byte[] buffer = new byte[256];
+                            byte[] answer = Encoding.ASCII.GetBytes("*unknown#\r\n");
+                            while (stream.Read(buffer, 0, buffer.Length) > 0)
+                                stream.Write(answer, 0, answer.Length);
+                        }
+                }
+                catch (Exception)
+                {
+                    // stopped
+                }
+            }) { IsBackground = true }.Start();
+            benq = new MIBELIAToBenq(ConfigFor(9, ((IPEndPoint)refusing.LocalEndpoint).Port, "Repeats 2\nReadTimeout 300\n"), TestFiles.Log);
+
+            Thread send = new Thread(() => benq.HandleCommandList("blank=on")) { IsBackground = true };
+            send.Start();
+
+            Assert.True(send.Join(5000));
+            Assert.Equal("*unknown#", Assert.Single(benq.getAnswers()).Item2);
+            refusing.Stop();
         }
 
         [Fact]
@@ -146,6 +178,25 @@ namespace Mibelia.Tests
             Assert.False(sanyo.StartTCPServer());
             sanyo.Stop();
             other.Stop();
+        }
+
+        [Fact]
+        public void DisabledManagersIgnoreCommandsAndStop()
+        {
+            // Seemile's method disables the Sanyo and BenQ managers; AVR method 0 the AVR one
+            MIBELIAConfiguration config = ConfigFor(4, TestFiles.FreePort(), "AVRCommunicationMethod 0\n");
+            MIBELIAToSanyo sanyo = new MIBELIAToSanyo(config, TestFiles.Log);
+            MIBELIAToBenq benq = new MIBELIAToBenq(config, TestFiles.Log);
+            MIBELIAToAVR avr = new MIBELIAToAVR(config, TestFiles.Log);
+
+            sanyo.processCommand("C00");
+            avr.processCommand("LAMP on");
+
+            Assert.Empty(sanyo.getAnswers());
+            Assert.Empty(avr.getAnswers());
+            sanyo.Stop();
+            benq.Stop();
+            avr.Stop();
         }
 
         [Fact]

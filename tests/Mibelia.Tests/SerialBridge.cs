@@ -19,7 +19,7 @@ namespace Mibelia.Tests
         public SerialBridge(string family, string port)
         {
             Port = port;
-            Device = new ProjectorStandIn(family, 0);
+            Device = new ProjectorStandIn(family, 0) { Serial = true };
             Device.Start();
             _socat = Process.Start(new ProcessStartInfo("socat",
                 $"pty,raw,echo=0,link={port} tcp:127.0.0.1:{Device.Port}") { UseShellExecute = false });

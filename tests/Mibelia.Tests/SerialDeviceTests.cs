@@ -34,6 +34,11 @@ namespace Mibelia.Tests
 
                 Assert.Equal("LAMP off\n\r", reply);
                 Assert.False(avr.Device.PowerOn);
+
+                // a command split over two reads, the first without its line end
+                reply = TestFiles.SendToProxy(proxyPort, "LAMP ", "on\r");
+
+                Assert.Equal("LAMP on\n\r", reply);
                 avrManager.Stop();
             }
         }
@@ -59,8 +64,9 @@ namespace Mibelia.Tests
         }
 
         [Fact]
-        public void DiscoveryFindsAvrAndSeemileAndFollowsUnplugging()
+        public void DiscoveryFindsAvrSeemileAndSanyoAndFollowsUnplugging()
         {
+            using (SerialBridge sanyo = new SerialBridge("sanyo", "/dev/ttyUSB91"))
             using (SerialBridge avr = new SerialBridge("avr", "/dev/ttyUSB92"))
             using (SerialBridge seemile = new SerialBridge("seemile", "/dev/ttyUSB93"))
             {
@@ -76,6 +82,7 @@ namespace Mibelia.Tests
 
                 Assert.Contains(avr.Port, manager.activeAVRPorts);
                 Assert.Equal(new List<string> { seemile.Port }, manager.activeSeemilePorts);
+                Assert.Equal(new List<string> { sanyo.Port }, manager.activeSanyoPorts);
                 Assert.Equal(1, avrChanges);
                 Assert.Single(seemileLists);
 

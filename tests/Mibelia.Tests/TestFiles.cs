@@ -59,10 +59,23 @@ namespace Mibelia.Tests
         /// </summary>
         public static string SendToProxy(int port, byte[] data, int milliseconds = 10000)
         {
+            return SendToProxy(port, new[] { data }, milliseconds);
+        }
+
+        /// <summary>
+        /// As above, with a pause between the parts, so that each arrives in a read of its own.
+        /// </summary>
+        private static string SendToProxy(int port, byte[][] parts, int milliseconds)
+        {
             using (TcpClient client = new TcpClient("127.0.0.1", port))
             {
                 NetworkStream stream = client.GetStream();
-                stream.Write(data, 0, data.Length);
+                for (int i = 0; i < parts.Length; i++)
+                {
+                    if (i > 0)
+                        Thread.Sleep(300);
+                    stream.Write(parts[i], 0, parts[i].Length);
+                }
                 StringBuilder reply = new StringBuilder();
                 Until(() =>
                 {
@@ -74,9 +87,9 @@ namespace Mibelia.Tests
             }
         }
 
-        public static string SendToProxy(int port, string text)
+        public static string SendToProxy(int port, params string[] parts)
         {
-            return SendToProxy(port, Encoding.ASCII.GetBytes(text));
+            return SendToProxy(port, Array.ConvertAll(parts, Encoding.ASCII.GetBytes), 10000);
         }
     }
 }
