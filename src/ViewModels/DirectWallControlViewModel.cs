@@ -941,7 +941,6 @@ namespace mibelia.ViewModels
             if (fR == null)
             {
                 logger.Error("Error in reading the answers");
-                ButtonEnabled = true;
                 return;
             }
 
