@@ -439,73 +439,73 @@ namespace mibelia
                     {
                         // new cmds for user generated commands
 
-                        case (byte)0:
-                        case (byte)32:  // GETID
+                        case 0:
+                        case 32:  // GETID
                             {
                                 command = "get ID";
                                 break;
                             }
-                        case (byte)1:   // GETCOLORS
+                        case 1:   // GETCOLORS
                             {
                                 command = "get COLORS";
                                 break;
                             }
-                        case (byte)2:   // GETRED
+                        case 2:   // GETRED
                             {
                                 command = "get RED";
                                 break;
                             }
-                        case (byte)3:   // GETGREEN
+                        case 3:   // GETGREEN
                             {
                                 command = "get GREEN";
                                 break;
                             }
-                        case (byte)4:   // GETBLUE
+                        case 4:   // GETBLUE
                             {
                                 command = "get BLUE";
                                 break;
                             }
-                        case (byte)5:   // GETWHITE
+                        case 5:   // GETWHITE
                             {
                                 command = "get WHITE";
                                 break;
                             }
-                        case (byte)6:   // LEDON
+                        case 6:   // LEDON
                             {
                                 command = "LED on";
                                 break;
                             }
-                        case (byte)7:   // LEDOFF
+                        case 7:   // LEDOFF
                             {
                                 command = "LED off";
                                 break;
                             }
-                        case (byte)8:   // LEDSTATUS
+                        case 8:   // LEDSTATUS
                             {
                                 command = "LED status";
                                 break;
                             }
-                        case (byte)9:   // LAMPON
+                        case 9:   // LAMPON
                             {
                                 command = "LAMP on";
                                 break;
                             }
-                        case (byte)10:  // LAMPOFF
+                        case 10:  // LAMPOFF
                             {
                                 command = "LAMP off";
                                 break;
                             }
-                        case (byte)11:  // LAMPSTATUS
+                        case 11:  // LAMPSTATUS
                             {
                                 command = "LAMP status";
                                 break;
                             }
-                        case (byte)12:  // LAMPTIMER
+                        case 12:  // LAMPTIMER
                             {
                                 command = "LAMP timer";
                                 break;
                             }
-                        case (byte)13:  // ANSWERREQUEST
+                        case 13:  // ANSWERREQUEST
                             {
                                 break;
                             }

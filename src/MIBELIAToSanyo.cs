@@ -476,94 +476,94 @@ namespace mibelia
                     byte first = (byte)command[0];
                     switch (first)
                     {
-                        case (byte)0:   // BTN_POWERON (0)
+                        case 0:   // BTN_POWERON (0)
                         {
                             command = string.Join(" ", _mibeliaConfig.CmdsPOWERON);
                             break;
                         }
-                        case (byte)1:   //(1)
+                        case 1:   //(1)
                         {
                             command = string.Join(" ", _mibeliaConfig.CmdsPOWEROFF);
                             break;
                         }
-                        case (byte)2:
+                        case 2:
                             {
                                 break;
                             }
-                        case (byte)4:
+                        case 4:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsHDMI);
                                 break;
                             }
-                        case (byte)12:
+                        case 12:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsBLANK);
                                 break;
                             }
-                        case (byte)13:
+                        case 13:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsUNBLANK);
                                 break;
                             }
-                        case (byte)14:
+                        case 14:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsPOWEROFF);
                                 break;
                             }
-                        case (byte)18:
+                        case 18:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsIMAGEREAL);
                                 break;
                             }
-                        case (byte)60:
+                        case 60:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsSTATUSREAD);
                                 break;
                             }
                         // BTN_SWITCHLAMPMODE
-                        case (byte)160:
+                        case 160:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsLAMPMODENORMAL);
                                 break;
                             }
                         // BTN_SETREALTIME
-                        case (byte)170:
+                        case 170:
                             {
                                 command = string.Join(" ", _mibeliaConfig.Cmds3DON);
                                 break;
                             }
-                        case (byte)171:
+                        case 171:
                             {
                                 command = string.Join(" ", _mibeliaConfig.Cmds3DNVIDIA);
                                 break;
                             }
-                        case (byte)172:
+                        case 172:
                             {
                                 command = string.Join(" ", _mibeliaConfig.Cmds3DOFF);
                                 break;
                             }
                         // BTN_TOMONODYNAMIC
-                        case (byte)200:
+                        case 200:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsMONODYNAMIC);
                                 break;
                             }
-                        case (byte)201:
+                        case 201:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsSTEREOREAL);
                                 break;
                             }
-                        case (byte)202:
+                        case 202:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsSTEREODYNAMIC);
                                 break;
                             }
-                        case (byte)203:
+                        case 203:
                             {
                                 command = string.Join(" ", _mibeliaConfig.CmdsMONOREAL);
                                 break;
                             }
-                        case (byte)204:
+                        case 204:
                             {
                                 break;
                             }
