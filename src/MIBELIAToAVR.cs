@@ -370,8 +370,7 @@ namespace mibelia
 
                 lock (_locker)
                 {
-                    Tuple<string, string> ansTup = new Tuple<string, string>( conn.port, resp);
-                    _answers.Add(ansTup);
+                    _answers.Add(new Tuple<string, string>(conn.port, resp));
                 }
 
             }
@@ -525,12 +524,10 @@ namespace mibelia
 
 
                     int k = 0;
-                    foreach (MIBELIAComConnection ans in _connections)
+                    foreach (MIBELIAComConnection conn in _connections)
                     {
                         try
                         {
-
-                                MIBELIAComConnection conn = ans;
 
                                 Thread t = new Thread(
                                     () =>
@@ -544,7 +541,7 @@ namespace mibelia
                         }
                         catch (Exception e)
                         {
-                            logger.Error($"FAILED with {ans.port}: ", e.Message);
+                            logger.Error($"FAILED with {conn.port}: ", e.Message);
                         }
                     }
             }

@@ -305,11 +305,7 @@ namespace mibelia
             {
                 lock (_locker)
                 {
-                    Tuple<string, string> tup = new Tuple<string, string>(conn.port, s);
-                    lock (_locker)
-                    {
-                        _answers.Add(tup);
-                    }
+                    _answers.Add(new Tuple<string, string>(conn.port, s));
                 }
                 if (_mibeliaConfig.KeepAlive == 0)
                     conn.Close();
@@ -418,10 +414,9 @@ namespace mibelia
                 case "GETVIEWMODE":
                     // this seems to break our communication, therefore the command will be dropped
                     // we will answer anyway
-                    Tuple<string, string> tup = new Tuple<string, string>("0", _viewMode.ToString());
                     lock (_locker)
                     {
-                        _answers.Add(tup);
+                        _answers.Add(new Tuple<string, string>("0", _viewMode.ToString()));
                     }
                     break;
 

@@ -417,8 +417,7 @@ namespace mibelia
                 s += $"\tException: {e.Message}\n";
             } finally {
                 lock (_locker) {
-                    Tuple<string, string> ansTup = new Tuple<string, string>( conn.port, resp);
-                    _answers.Add(ansTup);
+                    _answers.Add(new Tuple<string, string>(conn.port, resp));
                 }
                 conn.Close();
             }
@@ -583,11 +582,10 @@ namespace mibelia
 
 
                 int k = 0;
-                foreach (MIBELIASanyoConnection ans in _connections)
+                foreach (MIBELIASanyoConnection conn in _connections)
                 {
                     try
                         {
-                            MIBELIASanyoConnection conn = ans;
 
                             Thread t = new Thread(
                                 () =>
@@ -602,7 +600,7 @@ namespace mibelia
                         catch (Exception e)
                         {
                             logger.Error($"FAILED with ");
-                            logger.Error($"{ans.port}: Exception: {e.Message}\n");
+                            logger.Error($"{conn.port}: Exception: {e.Message}\n");
                         }
                     }
             }
