@@ -519,7 +519,7 @@ namespace mibelia
 								// first we send it ...
 								mibeliaToViewsonic.processCommand(PowerONCommand);
 								// and then we wait for an answer (which we will ignore)
-								List<Tuple<string, string>> tempAnswerList = mibeliaToViewsonic.getAnswers();
+								mibeliaToViewsonic.getAnswers();
 							}
 						}
 						break;
@@ -531,7 +531,7 @@ namespace mibelia
 								// first we send it ...
 								mibeliaToBenq.HandleCommandList(PowerONCommand);
 								// and then we wait for an answer (which we will ignore)
-								List<Tuple<string, string>> tempAnswerList = mibeliaToBenq.getAnswers();
+								mibeliaToBenq.getAnswers();
 
 								// Everything that's powered on, has been power off'ed before
 								// so we need to empty the buffer to make the server usable by clients
@@ -848,7 +848,7 @@ namespace mibelia
 		   Visibility.Collapsed : Visibility.Visible;
 		}
 
-		private void ShowHideMainindow()
+		private void ShowHideMainWindow()
 		{
 			if (this.Visibility == Visibility.Hidden)
 			{
@@ -868,7 +868,7 @@ namespace mibelia
 		{
 			if (e.ChangedButton == System.Windows.Input.MouseButton.Left)
 			{
-				ShowHideMainindow();
+				ShowHideMainWindow();
 			}
 		}
 
@@ -877,7 +877,7 @@ namespace mibelia
 		/// </summary>
 		private void OnShowHideClick(object sender, RoutedEventArgs e)
 		{
-			ShowHideMainindow();
+			ShowHideMainWindow();
 		}
 
 		private void OnExitClick(object sender, RoutedEventArgs e)
