@@ -479,11 +479,11 @@ namespace mibelia
             {
 
                 byte sendByte = 0;
-                byte[] _byte = new byte[_bufferSize];
+                byte[] buffer = new byte[_bufferSize];
 
                 while (conn.AvailableData > 0)
                 {
-                    int readBytes = conn.Read(_byte, 0, _bufferSize);
+                    int readBytes = conn.Read(buffer, 0, _bufferSize);
 
                     if (readBytes > 0)
                     {
@@ -493,13 +493,13 @@ namespace mibelia
                             // HEX value for the command sent from the server to the client
                             if (readBytes > 1)
                             {
-                                _receivedStr = _receivedStr + System.Text.Encoding.UTF8.GetString(_byte, 0, readBytes);
+                                _receivedStr = _receivedStr + System.Text.Encoding.UTF8.GetString(buffer, 0, readBytes);
                                 logger.Info($"readBytes: {readBytes}\n");
                             }
                             else
                             {
                                 _receivedStr = string.Empty;
-                                switch (_byte[0])
+                                switch (buffer[0])
                                 {
                                     case 0:
                                         _receivedStr = _mibeliaConfig.CmdsPOWERON.Aggregate((a, b) => a + " " + b);

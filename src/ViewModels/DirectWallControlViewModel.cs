@@ -19,7 +19,7 @@ namespace mibelia.ViewModels
     /// </summary>
     public class DirectWallControlViewModel : MIBELIAViewModelBase
     {
-        private MIBELIAConfiguration _mibeLiaConfig;
+        private MIBELIAConfiguration _mibeliaConfig;
 
         private MIBELIAToSanyo _mibeliaToSanyo;
         private MIBELIAToSeemile _mibeliaToSeemile;
@@ -124,12 +124,12 @@ namespace mibelia.ViewModels
         /// </summary>
         public MIBELIAConfiguration MIBELIAConfig
         {
-            get { return _mibeLiaConfig; }
+            get { return _mibeliaConfig; }
             set
             {
                 lock (_locker)
                 {
-                    _mibeLiaConfig = value;
+                    _mibeliaConfig = value;
                 }
             }
         }
