@@ -855,9 +855,8 @@ namespace mibelia
                                 "Keep Alive", KeepAlive);
                         Repeats = lineBufferToInt32(buffer, "Repeats",
                                     "Number of Repeat", Repeats);
-                        // The extra parentheses change nothing; the call behaves like the others.
-                        Timekeeping = (lineBufferToInt32(buffer, "Timekeeping",
-                                        "Timekeeping", Timekeeping));
+                        Timekeeping = lineBufferToInt32(buffer, "Timekeeping",
+                                        "Timekeeping", Timekeeping);
 
                         PowerONCommands = lineBufferToStringList(buffer, "PowerONCommands",
                                         "Boot Commands (Power ON)", PowerONCommands);

@@ -274,7 +274,7 @@ namespace mibelia
                     if (ret.EndsWith("\r"))
                         ret = ret.TrimEnd('\r');
                 }
-                catch (Exception e) {
+                catch (Exception) {
                     ret = string.Empty;                  
                 }
             }
